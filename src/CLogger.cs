@@ -35,9 +35,10 @@ namespace Logger
             m_sPath = sPath;
             m_sLogFileName = sLogFileName;
             m_iMaxFileSizeMB = iMaxFileSizeMB;
-            // The first file of a run is always number 001, named as Path\Name_dd-MM-yy_001.log.
+            // The first file of a run is always number 001, named as Path/Name_dd-MM-yy_001.log.
+            // The separator is the system's own, a backslash on Windows.
             // Only the date part changes from day to day.
-            m_sAbsolutePath = m_sPath + @"\" + m_sLogFileName + "_" + System.DateTime.Now.ToString("dd-MM-yy") + "_001.log";
+            m_sAbsolutePath = m_sPath + Path.DirectorySeparatorChar + m_sLogFileName + "_" + System.DateTime.Now.ToString("dd-MM-yy") + "_001.log";
             // Opens in append mode, so a restart on the same day adds to the existing 001 file.
             m_swLogFile = new StreamWriter(m_sAbsolutePath, true);
         }
@@ -67,7 +68,7 @@ namespace Logger
                     // the next file is 2. The path must end in a three-digit number.
                     int iFileNumber = Convert.ToInt32(m_sAbsolutePath.Substring(m_sAbsolutePath.Length - 7, 3)) + 1;
                     string sFileNumber = iFileNumber.ToString();
-                    m_sAbsolutePath = m_sAbsolutePath = m_sPath + @"\" + m_sLogFileName;
+                    m_sAbsolutePath = m_sAbsolutePath = m_sPath + Path.DirectorySeparatorChar + m_sLogFileName;
                     // Left-pads to three digits, so 2 becomes "002". Numbers of 1000 or more keep
                     // all their digits.
                     for (int iCounter = 0; iCounter < 3; iCounter++)
@@ -80,7 +81,7 @@ namespace Logger
                     sFileNumber = "_" + sFileNumber;
                     // The date is read again, so a file that wraps after midnight carries the new
                     // date.
-                    m_sAbsolutePath = m_sPath + @"\" + m_sLogFileName + "_" + System.DateTime.Now.ToString("dd-MM-yy") + sFileNumber + ".log";
+                    m_sAbsolutePath = m_sPath + Path.DirectorySeparatorChar + m_sLogFileName + "_" + System.DateTime.Now.ToString("dd-MM-yy") + sFileNumber + ".log";
                     // FileMode.Create empties any existing file of that name before the writer
                     // appends to it.
                     FileStream fsLog = new FileStream(m_sAbsolutePath, FileMode.Create, FileAccess.Write);
@@ -114,7 +115,7 @@ namespace Logger
         private void RepairFile()
         {
             System.Text.StringBuilder sbMsg = new System.Text.StringBuilder();
-            sbMsg.AppendFormat(@"{0}\{1}_{2}", m_sPath, System.DateTime.Now.ToString("yyyyMMddHHmmsss"), m_sLogFileName);
+            sbMsg.AppendFormat("{0}{1}{2}_{3}", m_sPath, Path.DirectorySeparatorChar, System.DateTime.Now.ToString("yyyyMMddHHmmsss"), m_sLogFileName);
             if (m_swLogFile != null)
             {
                 m_swLogFile.Dispose();
