@@ -71,20 +71,20 @@ public class CLoggerTests : IDisposable
     }
 
     [Fact]
-    public void KeepsEntriesFromSeveralThreadsWhole()
+    public async Task KeepsEntriesFromSeveralThreadsWhole()
     {
         CLogger logger = new CLogger();
         logger.Initialize(m_sPath, "App");
         // The barrier starts the threads together, so that their entries really meet.
         Barrier barrier = new Barrier(4);
-        Task.WaitAll(Enumerable.Range(0, 4).Select(iThread => Task.Factory.StartNew(() =>
+        await Task.WhenAll(Enumerable.Range(0, 4).Select(iThread => Task.Factory.StartNew(() =>
         {
             barrier.SignalAndWait();
             for (int iEntry = 0; iEntry < 1000; iEntry++)
             {
                 logger.LogWarning("C" + iThread, "M" + iThread, "T" + iThread + " entry " + iEntry);
             }
-        }, TaskCreationOptions.LongRunning)).ToArray());
+        }, TaskCreationOptions.LongRunning)));
         logger.Terminate();
         string sText = File.ReadAllText(DayFile("App", 1));
         Assert.Equal(4000, Regex.Matches(sText, @"\[Warning" + HEADER + @"\r?\nC(\d) -- M\1\r?\nT\1 entry \d+\r?\n").Count);
