@@ -59,14 +59,15 @@ namespace Logger
         private void WrapLogFileOnMaxSize()
         {
             // The limit is in bytes. For example, 20 MB gives 20 * 1024 * 1024 = 20,971,520.
-            if (m_swLogFile.BaseStream.Length >= m_iMaxFileSizeMB * 1024 * 1024)
+            if (m_swLogFile.BaseStream.Length >= m_iMaxFileSizeMB * 1024L * 1024)
             {
                 try
                 {
                     m_swLogFile.Dispose();
-                    // Reads the three characters just before ".log", so "..._001.log" gives 1 and
-                    // the next file is 2. The path must end in a three-digit number.
-                    int iFileNumber = Convert.ToInt32(m_sAbsolutePath.Substring(m_sAbsolutePath.Length - 7, 3)) + 1;
+                    // Reads the number between the last "_" and ".log", so "..._001.log" gives 1 and
+                    // the next file is 2, and "..._1000.log" gives 1000.
+                    string sFileName = Path.GetFileNameWithoutExtension(m_sAbsolutePath);
+                    int iFileNumber = Convert.ToInt32(sFileName.Substring(sFileName.LastIndexOf('_') + 1)) + 1;
                     string sFileNumber = iFileNumber.ToString();
                     m_sAbsolutePath = m_sAbsolutePath = m_sPath + Path.DirectorySeparatorChar + m_sLogFileName;
                     // Left-pads to three digits, so 2 becomes "002". Numbers of 1000 or more keep
@@ -82,9 +83,9 @@ namespace Logger
                     // The date is read again, so a file that wraps after midnight carries the new
                     // date.
                     m_sAbsolutePath = m_sPath + Path.DirectorySeparatorChar + m_sLogFileName + "_" + System.DateTime.Now.ToString("dd-MM-yy") + sFileNumber + ".log";
-                    // FileMode.Create empties any existing file of that name before the writer
-                    // appends to it.
-                    FileStream fsLog = new FileStream(m_sAbsolutePath, FileMode.Create, FileAccess.Write);
+                    // FileMode.Create keeps a file of that name that an earlier run of the
+                    // same day wrote, and the writer appends to it.
+                    FileStream fsLog = new FileStream(m_sAbsolutePath, FileMode.OpenOrCreate, FileAccess.Write);
                     if (fsLog != null)
                     {
                         fsLog.Dispose();
@@ -109,8 +110,9 @@ namespace Logger
         }
 
         /// <summary>
-        /// Moves the current file aside in the same folder under a timestamp-prefixed name. It then
-        /// reopens a new, empty file under the same path.
+        /// Moves the current file aside in the same folder under a timestamp-prefixed name, where it
+        /// exists: a failed roll-over may not have created it. It then reopens a new, empty file
+        /// under the same path.
         /// </summary>
         private void RepairFile()
         {
@@ -119,7 +121,10 @@ namespace Logger
             if (m_swLogFile != null)
             {
                 m_swLogFile.Dispose();
-                File.Move(m_sAbsolutePath, sbMsg.ToString());
+                if (File.Exists(m_sAbsolutePath))
+                {
+                    File.Move(m_sAbsolutePath, sbMsg.ToString());
+                }
                 m_swLogFile = new StreamWriter(m_sAbsolutePath, true);
             }   
         }

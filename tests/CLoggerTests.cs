@@ -91,9 +91,8 @@ public class CLoggerTests : IDisposable
     }
 
     [Fact]
-    public void RollsOverAtTheLimitIntoAnEmptiedNextFile()
+    public void RollsOverAtTheLimitAndGoesOnInTheNextFileOnRestart()
     {
-        File.WriteAllText(DayFile("App", 2), "OLD");
         CLogger logger = new CLogger();
         logger.Initialize(m_sPath, "App", 1);
         for (int iEntry = 0; iEntry < 1100; iEntry++)
@@ -101,12 +100,24 @@ public class CLoggerTests : IDisposable
             logger.LogInformation(new string('x', 1000));
         }
         logger.Terminate();
+        // A restart on the same day keeps what the first run wrote to _002.
+        logger = new CLogger();
+        logger.Initialize(m_sPath, "App", 1);
+        logger.LogInformation("restart");
+        logger.Terminate();
         Assert.True(new FileInfo(DayFile("App", 1)).Length >= 1024 * 1024);
         Assert.False(File.Exists(DayFile("App", 3)));
         string sNext = File.ReadAllText(DayFile("App", 2));
-        Assert.DoesNotContain("OLD", sNext);
+        Assert.Contains("restart", sNext);
         int iEntries = Regex.Matches(File.ReadAllText(DayFile("App", 1)) + sNext, "Information" + HEADER).Count;
-        Assert.Equal(1100, iEntries);
+        Assert.Equal(1101, iEntries);
+        // A limit of 4096 MB is more bytes than an int holds.
+        logger = new CLogger();
+        logger.Initialize(m_sPath, "Big", 4096);
+        logger.LogInformation("one");
+        logger.LogInformation("two");
+        logger.Terminate();
+        Assert.False(File.Exists(DayFile("Big", 2)));
     }
 
     [Fact]
