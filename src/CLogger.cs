@@ -83,7 +83,7 @@ namespace Logger
                     // The date is read again, so a file that wraps after midnight carries the new
                     // date.
                     m_sAbsolutePath = m_sPath + Path.DirectorySeparatorChar + m_sLogFileName + "_" + System.DateTime.Now.ToString("dd-MM-yy") + sFileNumber + ".log";
-                    // FileMode.Create keeps a file of that name that an earlier run of the
+                    // FileMode.OpenOrCreate keeps a file of that name that an earlier run of the
                     // same day wrote, and the writer appends to it.
                     FileStream fsLog = new FileStream(m_sAbsolutePath, FileMode.OpenOrCreate, FileAccess.Write);
                     if (fsLog != null)
