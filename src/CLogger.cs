@@ -69,7 +69,7 @@ namespace Logger
                     string sFileName = Path.GetFileNameWithoutExtension(m_sAbsolutePath);
                     int iFileNumber = Convert.ToInt32(sFileName.Substring(sFileName.LastIndexOf('_') + 1)) + 1;
                     string sFileNumber = iFileNumber.ToString();
-                    m_sAbsolutePath = m_sAbsolutePath = m_sPath + Path.DirectorySeparatorChar + m_sLogFileName;
+                    m_sAbsolutePath = m_sPath + Path.DirectorySeparatorChar + m_sLogFileName;
                     // Left-pads to three digits, so 2 becomes "002". Numbers of 1000 or more keep
                     // all their digits.
                     for (int iCounter = 0; iCounter < 3; iCounter++)
