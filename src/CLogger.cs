@@ -117,7 +117,7 @@ namespace Logger
         private void RepairFile()
         {
             System.Text.StringBuilder sbMsg = new System.Text.StringBuilder();
-            sbMsg.AppendFormat("{0}{1}{2}_{3}", m_sPath, Path.DirectorySeparatorChar, System.DateTime.Now.ToString("yyyyMMddHHmmsss"), m_sLogFileName);
+            sbMsg.AppendFormat("{0}{1}{2}_{3}", m_sPath, Path.DirectorySeparatorChar, System.DateTime.Now.ToString("yyyyMMddHHmmss"), m_sLogFileName);
             if (m_swLogFile != null)
             {
                 m_swLogFile.Dispose();
