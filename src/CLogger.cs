@@ -116,14 +116,14 @@ namespace Logger
         /// </summary>
         private void RepairFile()
         {
-            System.Text.StringBuilder sbMsg = new System.Text.StringBuilder();
-            sbMsg.AppendFormat("{0}{1}{2}_{3}", m_sPath, Path.DirectorySeparatorChar, System.DateTime.Now.ToString("yyyyMMddHHmmss"), m_sLogFileName);
+            System.Text.StringBuilder sbAsidePath = new System.Text.StringBuilder();
+            sbAsidePath.AppendFormat("{0}{1}{2}_{3}", m_sPath, Path.DirectorySeparatorChar, System.DateTime.Now.ToString("yyyyMMddHHmmss"), m_sLogFileName);
             if (m_swLogFile != null)
             {
                 m_swLogFile.Dispose();
                 if (File.Exists(m_sAbsolutePath))
                 {
-                    File.Move(m_sAbsolutePath, sbMsg.ToString());
+                    File.Move(m_sAbsolutePath, sbAsidePath.ToString());
                 }
                 m_swLogFile = new StreamWriter(m_sAbsolutePath, true);
             }   
